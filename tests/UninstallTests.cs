@@ -1,6 +1,7 @@
 /*
- * Removal of a copy whose folder is already gone, through Engine.Uninstall as the window calls it,
- * with the shipped setup.ini's Cleanup, UserData and UserKeys; the tests remove what they create.
+ * Removal of a copy whose folder is already gone: through Engine.Uninstall as the window calls it,
+ * and through Main's quiet --silent path. Both use the shipped setup.ini's Cleanup, UserData and
+ * UserKeys, and remove what the tests create.
  */
 using System;
 using System.IO;
@@ -60,6 +61,23 @@ namespace Versus.Setup.Tests
                     run.DeleteValue("Other App", false);
                 if (Directory.Exists(data))
                     Directory.Delete(data, true);
+            }
+        }
+
+        [Fact]
+        public void SilentMainRemovesTheKeyOfAGoneCopy()
+        {
+            var product = Product.Load();
+            using (var key = product.Root.CreateSubKey(product.UninstallKey))
+                key.SetValue("InstallLocation", GoneFolder());
+            try
+            {
+                Assert.Equal(0, Program.Main(new[] { "--silent" }));
+                Assert.Null(product.Root.OpenSubKey(product.UninstallKey));
+            }
+            finally
+            {
+                product.Root.DeleteSubKeyTree(product.UninstallKey, false);
             }
         }
     }
