@@ -95,18 +95,14 @@ namespace Versus.Setup
             var options = Find<UIElement>("OptionsPanel");
             var link = Find<UIElement>("OptionsLink");
             var back = Find<UIElement>("BackButton");
-            Click("OptionsLink", () =>
+            void ShowOptions(bool open)
             {
-                options.Visibility = Visibility.Visible;
-                link.Visibility = Visibility.Collapsed;
-                back.Visibility = Visibility.Visible;
-            });
-            Click("BackButton", () =>
-            {
-                options.Visibility = Visibility.Collapsed;
-                link.Visibility = Visibility.Visible;
-                back.Visibility = Visibility.Collapsed;
-            });
+                options.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+                link.Visibility = open ? Visibility.Collapsed : Visibility.Visible;
+                back.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
+            }
+            Click("OptionsLink", () => ShowOptions(true));
+            Click("BackButton", () => ShowOptions(false));
 
             var installed = product.InstalledVersion();
             Find<TextBlock>("Version").Text = "Version " + product.Version + (installed == null ? "" : " (installed: " + installed + ")");
