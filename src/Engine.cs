@@ -226,8 +226,9 @@ namespace Versus.Setup
                 }
             }
 
-            // Anything the previous version put in that is not in this one anymore.
-            var keep = new HashSet<string>(installed, StringComparer.OrdinalIgnoreCase);
+            // Anything the previous version put in that is not in this one anymore. The uninstaller
+            // is kept, since the new one is written only after the helper installers below.
+            var keep = new HashSet<string>(installed, StringComparer.OrdinalIgnoreCase) { product.UninstallerName };
             // Names compare ignoring case, so a file whose name changed only in case is kept;
             // deletions go through TryDelete, which ignores failures.
             foreach (var name in previous)
